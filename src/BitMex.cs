@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 
 namespace StretcherBot
 {
-    class BitMex
+    public class BitMex
     {
         /// <summary>
         /// Base URL already ends in the version path, so callers here append only the resource

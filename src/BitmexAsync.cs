@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace StretcherBot
 {
-    class BitmexAsync
+    public class BitmexAsync
     {
 
         /// <summary>
