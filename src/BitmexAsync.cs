@@ -576,10 +576,10 @@ namespace StretcherBot
             if (res.ToLower().Contains("error")) return "";
             try
             {
-                // The reply is read as a single Order. A reply that does not parse as one returns
-                // "".
-                Order result = JsonConvert.DeserializeObject<Order>(res);
-                return result.OrderID;
+                // The reply is the list of cancelled orders. Returns the ID of the first one; an
+                // empty list or a parse failure gives "".
+                List<Order> result = JsonConvert.DeserializeObject<List<Order>>(res);
+                return result[0].OrderID;
             }
             catch { return ""; }
         }
