@@ -27,7 +27,7 @@ namespace Example
             if (symbols != null)
                 for (int i = 0; i < symbols.Count; i++)
                     line += symbols[i].Symbol + " tick " + symbols[i].TickSize + "; ";
-            Console.WriteLine("GetInstuments: " + (line == "" ? BitMex.Error : line));
+            Console.WriteLine("GetInstuments: " + (line == "" ? BitMex.Error.Replace("\n", " ") : line));
 
             bool ready = await BitmexAsync.Init();
             Print("Init", ready ? "XBTUSD lot " + BitmexAsync.LotSize["XBTUSD"] + ", tick " + BitmexAsync.TickSize["XBTUSD"] : "");
@@ -47,6 +47,8 @@ namespace Example
             BitmexAsync.Balance balance = await BitmexAsync.GetBalance();
             Print("GetBalance", balance == null ? "" : "wallet " + balance.WalletBalance + ", margin " + balance.MarginBalance);
 
+            // The order calls look up Init's lot and tick sizes, so they need Init to have succeeded.
+            if (!ready) return;
             double below = depth == null ? 0 : depth.Bids[0].Rate - 500;
             BitmexAsync.Order order = await BitmexAsync.SendOrder("XBTUSD", "Buy", 100, below);
             Print("SendOrder", order == null ? "" : order.OrderID + " " + order.Side + " " + order.Quantity + " at " + order.Price);
