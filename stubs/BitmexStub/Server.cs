@@ -97,7 +97,7 @@ namespace BitmexStub
             if (route == "GET /api/v1/instrument/active")
                 return data["instruments"];
             if (route == "GET /api/v1/trade/bucketed")
-                return Candles(req.Query["symbol"], req.Query["binSize"], req.Query["count"], req.Query["reverse"] == "true");
+                return Page(Candles(req.Query["symbol"], req.Query["binSize"]), req.Query);
             if (route == "GET /api/v1/orderBook/L2")
                 return Book(req.Query["symbol"], int.Parse(req.Query["depth"]));
 
@@ -148,9 +148,7 @@ namespace BitmexStub
                 foreach (JObject o in orders[key])
                     if (string.IsNullOrEmpty(symbol) || (string)o["symbol"] == symbol)
                         list.Add(o);
-                if (req.Query["reverse"] == "true") list.Reverse();
-                int count = req.Query.ContainsKey("count") ? int.Parse(req.Query["count"]) : 100;
-                return new JArray(list.Take(count));
+                return Page(list, req.Query);
             }
             if (route == "GET /api/v1/position")
                 return new JArray(positions[key].Values);
@@ -276,7 +274,16 @@ namespace BitmexStub
             pos["unrealisedPnl"] = avg == null ? 0 : now * ((double)instrument["markPrice"] - (double)avg);
         }
 
-        private JArray Candles(string symbol, string binSize, string count, bool reverse)
+        /// <summary>
+        /// The rows oldest first, or newest first when reverse=true; at most count (100 when absent).
+        /// </summary>
+        private static JArray Page(List<JObject> list, IQueryCollection query)
+        {
+            if (query["reverse"] == "true") list.Reverse();
+            return new JArray(list.Take(string.IsNullOrEmpty(query["count"]) ? 100 : int.Parse(query["count"])));
+        }
+
+        private List<JObject> Candles(string symbol, string binSize)
         {
             string[] sizes = { "1m", "5m", "1h", "1d" };
             if (Array.IndexOf(sizes, binSize) < 0)
@@ -286,8 +293,7 @@ namespace BitmexStub
                 if ((string)c["symbol"] == symbol && (string)c["binSize"] == binSize)
                     list.Add(c);
             list.Sort((a, b) => ((DateTime)a["timestamp"]).CompareTo((DateTime)b["timestamp"]));
-            if (reverse) list.Reverse();
-            return new JArray(list.Take(string.IsNullOrEmpty(count) ? 100 : int.Parse(count)));
+            return list;
         }
 
         /// <summary>
