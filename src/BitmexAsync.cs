@@ -549,7 +549,7 @@ namespace StretcherBot
             {
                 json = "{\"currency\":\"" + symbol + "\"}";
             }
-            string url = "/api/v1/user/depositAddress";
+            string url = "/api/v1/user/depositAddress" + (symbol == "" ? "" : "?currency=" + symbol);
 
             string res = await SecretCodeRequestGET(json, url);
             Error = json + "\n" + res;

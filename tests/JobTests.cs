@@ -200,6 +200,7 @@ namespace BitmexClient.Tests
         public async Task GetWalletGivesAddressWithoutQuotes()
         {
             Assert.Equal("2NTestDepositAddress", await BitmexAsync.GetWallet("XBt"));
+            Assert.Equal("0xTestDepositAddress", await BitmexAsync.GetWallet("USDt"));
         }
 
         [Fact]

@@ -161,7 +161,11 @@ namespace BitmexStub
                 return new JObject(new JProperty("currency", (string)req.Query["currency"]),
                     new JProperty("walletBalance", wallet), new JProperty("marginBalance", margin));
             }
-            return account["depositAddress"];
+            string currency = req.Query["currency"];
+            JToken address = account["depositAddress"][currency == null ? "XBt" : currency];
+            if (address == null)
+                throw new Failure(400, "Unknown currency");
+            return address;
         }
 
         /// <summary>
