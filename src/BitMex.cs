@@ -81,8 +81,8 @@ namespace StretcherBot
                 // The check ignores case and matches anywhere in the body, so any instrument text
                 // containing the word also makes the call return null.
                 if (res.ToLower().Contains("error")) return null;
-                List<Symbols> xx = JsonConvert.DeserializeObject<List<Symbols>>(res);
-                if (xx.Count > 0) return xx;
+                List<Symbols> symbols = JsonConvert.DeserializeObject<List<Symbols>>(res);
+                if (symbols.Count > 0) return symbols;
                 else return null;
             }
             catch { return null; }

@@ -59,10 +59,10 @@ namespace StretcherBot
         private static long GetNonce()
         {
             DateTime yearBegin = new DateTime(1990, 1, 1);
-            var nonceX = DateTime.UtcNow.Ticks / 1000 - yearBegin.Ticks / 1000;
-            if (nonceX <= _nonce) nonceX = _nonce + 1;
-            _nonce = nonceX;
-            return nonceX;
+            var nonce = DateTime.UtcNow.Ticks / 1000 - yearBegin.Ticks / 1000;
+            if (nonce <= _nonce) nonce = _nonce + 1;
+            _nonce = nonce;
+            return nonce;
         }
 
         private static byte[] hmacsha256(byte[] keyByte, byte[] messageBytes)
@@ -357,10 +357,10 @@ namespace StretcherBot
 
             try
             {
-                List<Order> xx = JsonConvert.DeserializeObject<List<Order>>(res);
+                List<Order> result = JsonConvert.DeserializeObject<List<Order>>(res);
                 // Returns the ID of the first order in the reply. An empty list or a parse failure
                 // gives "".
-                return xx[0].OrderID;
+                return result[0].OrderID;
             }
             catch { return ""; }
 
@@ -393,16 +393,16 @@ namespace StretcherBot
 
             try
             {
-                List<Order> pix = JsonConvert.DeserializeObject<List<Order>>(res);
-                if (pix != null && pix.Count > 0)
+                List<Order> orders = JsonConvert.DeserializeObject<List<Order>>(res);
+                if (orders != null && orders.Count > 0)
                 {
-                    for (int i = 0; i < pix.Count; i++)
+                    for (int i = 0; i < orders.Count; i++)
                     {
                         // Only orders with status New and a quantity are kept. An empty symbol
                         // matches every symbol.
-                        if (pix[i].OrderStatus== "New" && pix[i].Quantity != null && (symbol == "" || (symbol != "" && pix[i].Symbol == symbol)))
+                        if (orders[i].OrderStatus== "New" && orders[i].Quantity != null && (symbol == "" || (symbol != "" && orders[i].Symbol == symbol)))
                         {
-                            result.Add(pix[i]);
+                            result.Add(orders[i]);
                         }
                     }
                 }
@@ -448,23 +448,23 @@ namespace StretcherBot
             {
                 // The nullable type lets the filter below skip positions where the exchange leaves
                 // price, quantity or PnL null before casting to the non-nullable Position.
-                List<Position2> pix = JsonConvert.DeserializeObject<List<Position2>>(res);
+                List<Position2> positions = JsonConvert.DeserializeObject<List<Position2>>(res);
 
                 // Unlike the "[]" case, this leaves posCount at -1.
-                if (pix == null || pix.Count <= 0) return null;
+                if (positions == null || positions.Count <= 0) return null;
 
-                for (int i = 0; i < pix.Count; i++)
+                for (int i = 0; i < positions.Count; i++)
                 {
                     // An entry is kept only when all three values are present. An empty symbol
                     // matches every symbol.
-                    if (pix[i].Price != null && pix[i].Quantity != null && pix[i].UnrealPNL != null && (symbol == "" || (symbol != "" && pix[i].Symbol == symbol)))
+                    if (positions[i].Price != null && positions[i].Quantity != null && positions[i].UnrealPNL != null && (symbol == "" || (symbol != "" && positions[i].Symbol == symbol)))
                     {
-                        Position x = new Position();
-                        x.Symbol = pix[i].Symbol;
-                        x.UnrealPNL = (double)pix[i].UnrealPNL;
-                        x.Price = (double)pix[i].Price;
-                        x.Quantity = (double)pix[i].Quantity;
-                        result.Add(x);
+                        Position position = new Position();
+                        position.Symbol = positions[i].Symbol;
+                        position.UnrealPNL = (double)positions[i].UnrealPNL;
+                        position.Price = (double)positions[i].Price;
+                        position.Quantity = (double)positions[i].Quantity;
+                        result.Add(position);
                     }
                 }
 
@@ -646,31 +646,31 @@ namespace StretcherBot
                 List<Quotes> result = JsonConvert.DeserializeObject<List<Quotes>>(res);
                 if (result == null || result.Count <= 0) return null;
 
-                List<Quote> buy2 = new List<Quote>();
+                List<Quote> bids = new List<Quote>();
                 for (int i = 0; i < result.Count; i++)
                     if (result[i].Side.ToLower() == "buy")
                     {
-                        Quote qt = new Quote();
-                        qt.Quantity = result[i].Quantity;
-                        qt.Rate = result[i].Rate;
-                        buy2.Add(qt);
+                        Quote quote = new Quote();
+                        quote.Quantity = result[i].Quantity;
+                        quote.Rate = result[i].Rate;
+                        bids.Add(quote);
                     }
 
-                List<Quote> sell2 = new List<Quote>();
+                List<Quote> asks = new List<Quote>();
                 for (int i = result.Count - 1; i >= 0; i--)
                     if (result[i].Side.ToLower() == "sell")
                     {
-                        Quote qt = new Quote();
-                        qt.Quantity = result[i].Quantity;
-                        qt.Rate = result[i].Rate;
-                        sell2.Add(qt);
+                        Quote quote = new Quote();
+                        quote.Quantity = result[i].Quantity;
+                        quote.Rate = result[i].Rate;
+                        asks.Add(quote);
                     }
 
-                Depth dpt = new Depth();
-                dpt.Bids = buy2;
-                dpt.Asks = sell2;
+                Depth depth = new Depth();
+                depth.Bids = bids;
+                depth.Asks = asks;
 
-                return dpt;
+                return depth;
             }
             catch { return null; }
         }
@@ -706,16 +706,16 @@ namespace StretcherBot
 
             try
             {
-                List<Order> pix = JsonConvert.DeserializeObject<List<Order>>(res);
-                if (pix != null && pix.Count > 0)
+                List<Order> orders = JsonConvert.DeserializeObject<List<Order>>(res);
+                if (orders != null && orders.Count > 0)
                 {
                     // The reply is walked backwards, so the result is in the reverse of the
                     // reply's order. Only Filled orders are kept.
-                    for (int i = pix.Count - 1; i >= 0; i--)
+                    for (int i = orders.Count - 1; i >= 0; i--)
                     {
-                        if (pix[i].OrderStatus == "Filled" && (symbol == "" || ((symbol != "" && pix[i].Symbol == symbol))))
+                        if (orders[i].OrderStatus == "Filled" && (symbol == "" || ((symbol != "" && orders[i].Symbol == symbol))))
                         {
-                            result.Add(pix[i]);
+                            result.Add(orders[i]);
                         }
                     }
                 }
