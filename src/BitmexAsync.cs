@@ -618,10 +618,9 @@ namespace StretcherBot
             if (res.Length < 5) return null;
             if (res.Substring(0, 5) == "ERROR") return null;
             if (res.ToLower().Contains("error")) return null;
-            List<Candles> result = new List<Candles>();
             try
             {
-                result = JsonConvert.DeserializeObject<List<Candles>>(res);
+                List<Candles> result = JsonConvert.DeserializeObject<List<Candles>>(res);
                 if (result == null || result.Count <= 0) return null;
                 return result;
             }
@@ -768,7 +767,6 @@ namespace StretcherBot
             try
             {
                 Balance result = JsonConvert.DeserializeObject<Balance>(res);
-                if (result == null) { return null; }
                 return result;
             }
             catch { return null; }
