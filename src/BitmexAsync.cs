@@ -541,15 +541,15 @@ namespace StretcherBot
             return true;
         }
 
-        public static async Task<string> GetWallet(string symbol)
+        public static async Task<string> GetWallet(string currency)
         {
             string json = "";
-            if (symbol == "") { json = ""; }
+            if (currency == "") { json = ""; }
             else
             {
-                json = "{\"currency\":\"" + symbol + "\"}";
+                json = "{\"currency\":\"" + currency + "\"}";
             }
-            string url = "/api/v1/user/depositAddress" + (symbol == "" ? "" : "?currency=" + symbol);
+            string url = "/api/v1/user/depositAddress" + (currency == "" ? "" : "?currency=" + currency);
 
             string res = await SecretCodeRequestGET(json, url);
             Error = json + "\n" + res;
